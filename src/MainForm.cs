@@ -441,7 +441,7 @@ internal sealed class MainForm : Form {
     }
 
     private static string AppDir() {
-        return Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName);
+        return AppDomain.CurrentDomain.BaseDirectory;
     }
 
     private static string FindUsbip() {
