@@ -13,9 +13,16 @@ public class MainFormTests : IDisposable {
     private static readonly string Dir = AppDomain.CurrentDomain.BaseDirectory;
     private Process _device;
 
-    // 每个测试从干净的替身状态开始，设备替身未运行
+    // 每个测试从干净的替身状态开始，设备替身未运行；和启动命令一样在程序目录里跑（bcdedit、certutil 从这里找）
     public MainFormTests() {
-        foreach (string f in new[] { "usbdap_target.txt", "usbip_ports.txt" }) File.Delete(Path.Combine(Dir, f));
+        Environment.CurrentDirectory = Dir;
+        foreach (string f in new[] { "usbdap_target.txt", "usbip_ports.txt", "usbip_driver.txt", "bcdedit_state.txt", "certutil_state.txt" }) File.Delete(Path.Combine(Dir, f));
+    }
+
+    // 驱动已装好、测试模式已开（用替身自己的命令）
+    private static void Installed() {
+        Run("usbip.exe", "install");
+        Run("bcdedit.exe", "/set testsigning on");
     }
 
     public void Dispose() { Device(false); }
@@ -73,14 +80,35 @@ public class MainFormTests : IDisposable {
         Assert.True(Pump(() => State(f) == "已连接 ✓", 30000), Log(f));
     }
 
-    private static string Usbip(string args) {
-        var si = new ProcessStartInfo(Path.Combine(Dir, "usbip.exe"), args) { UseShellExecute = false, RedirectStandardOutput = true };
+    private static string Run(string exe, string args) {
+        var si = new ProcessStartInfo(Path.Combine(Dir, exe), args) { UseShellExecute = false, RedirectStandardOutput = true };
         using (Process p = Process.Start(si)) {
             string o = p.StandardOutput.ReadToEnd();
             p.WaitForExit();
             return o;
         }
     }
+
+    // 点测试模式链接；弹出的消息框由定时器按下 button（找不到就关掉它）
+    private static void ClickTestLink(MainForm f, string button) {
+        bool pressed = false;
+        var t = new System.Windows.Forms.Timer { Interval = 200 };
+        t.Tick += delegate {
+            foreach (Form box in Application.OpenForms) {
+                if (box is MainForm) continue;
+                foreach (Control c in box.Controls) if (c is Button && c.Text == button) { t.Stop(); pressed = true; ((Button)c).PerformClick(); return; }
+                box.Close();
+                return;
+            }
+        };
+        t.Start();
+        LinkLabel link = Get<LinkLabel>(f, "_testLink");
+        typeof(LinkLabel).GetMethod("OnLinkClicked", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(link, new object[] { new LinkLabelLinkClickedEventArgs(link.Links[0]) });
+        t.Stop();
+        Assert.True(pressed, "没有弹出带「" + button + "」的消息框");
+    }
+
+    private static string TestSigning() { return File.ReadAllText(Path.Combine(Dir, "bcdedit_state.txt")); }
 
     [Fact]
     public void StartShowsLastIpOrDefault() {
@@ -92,6 +120,53 @@ public class MainFormTests : IDisposable {
         File.Delete(Path.Combine(Dir, "usbdap_target.txt"));
         f = Open();
         Assert.Equal("192.168.1.35", Get<TextBox>(f, "_ip").Text);
+        Assert.True(Pump(() => Get<LinkLabel>(f, "_testLink").Text == "测试模式：未开启（多数机器不需要）", 10000), Log(f));
+        Assert.Contains("[i] Windows 测试模式：未开启", Log(f));
+        Close(f);
+        Run("bcdedit.exe", "/set testsigning on");
+        f = Open();
+        Assert.True(Pump(() => Get<LinkLabel>(f, "_testLink").Text == "测试模式：已开启（点此退出）", 10000), Log(f));
+        Assert.Contains("[i] Windows 测试模式：已开启", Log(f));
+        Close(f);
+    }
+
+    [Fact]
+    public void FirstConnectInstallsDriverThenAsksForReboot() {
+        Device(true);
+        MainForm f = Open();
+        Get<TextBox>(f, "_ip").Text = "127.0.0.1";
+        Click(f, "_connect");
+        Assert.True(Pump(() => State(f) == "驱动安装失败", 30000), Log(f));
+        Assert.Contains("[*] 驱动未就绪，开始安装…", Log(f));
+        Assert.Contains("[*] 安装 usbip VHCI 驱动…", Log(f));
+        Assert.Contains("[!] 驱动未加载", Log(f));
+        Assert.Contains("[!] 已开启测试模式，**请重启电脑**", Log(f));
+        Assert.Equal("Yes", TestSigning());
+        string certs = File.ReadAllText(Path.Combine(Dir, "certutil_state.txt"));
+        Assert.Contains("Root\t", certs);
+        Assert.Contains("TrustedPublisher\t", certs);
+        Connect(f);
+        Close(f);
+    }
+
+    [Fact]
+    public void TestModeLinkTurnsTestSigningOff() {
+        MainForm f = Open();
+        ClickTestLink(f, "OK");            // 没开：只提示
+        Assert.False(File.Exists(Path.Combine(Dir, "bcdedit_state.txt")));
+        Installed();
+        ClickTestLink(f, "No");
+        Assert.Equal("Yes", TestSigning());
+        ClickTestLink(f, "Yes");
+        Assert.True(Pump(() => Get<LinkLabel>(f, "_testLink").Text == "测试模式：已关闭（重启生效）", 10000), Log(f));
+        Assert.Contains("[ok] 已关闭测试模式 —— **重启后生效**", Log(f));
+        Assert.Equal("No", TestSigning());
+
+        Device(true);                      // 驱动装了但没加载：连接时重新开测试模式
+        Get<TextBox>(f, "_ip").Text = "127.0.0.1";
+        Click(f, "_connect");
+        Assert.True(Pump(() => State(f) == "驱动安装失败", 30000), Log(f));
+        Assert.Equal("Yes", TestSigning());
         Close(f);
     }
 
@@ -107,8 +182,9 @@ public class MainFormTests : IDisposable {
         Assert.Contains("[x] 127.0.0.1:3241 连不上", Log(f));
         Close(f);
 
+        Installed();
         Device(true);
-        Usbip("--tcp-port 3241 attach -r 127.0.0.1 -b 1-1");   // 上次留下的挂载
+        Run("usbip.exe", "--tcp-port 3241 attach -r 127.0.0.1 -b 1-1");   // 上次留下的挂载
         f = Open();
         Connect(f);
         Assert.Contains("[ok] 127.0.0.1:3241 可达", Log(f));
@@ -121,6 +197,7 @@ public class MainFormTests : IDisposable {
 
     [Fact]
     public void StatusShowsDeviceAndPorts() {
+        Installed();
         Device(true);
         MainForm f = Open();
         Connect(f);
@@ -132,6 +209,7 @@ public class MainFormTests : IDisposable {
 
     [Fact]
     public void DetachDropsPortsAndStopsReattach() {
+        Installed();
         Device(true);
         MainForm f = Open();
         Connect(f);
@@ -142,12 +220,13 @@ public class MainFormTests : IDisposable {
         Assert.Equal("空闲", State(f));
         Click(f, "_status");
         Assert.True(Pump(() => Log(f).Contains("没有 CMSIS-DAP"), 10000), Log(f));
-        Assert.DoesNotContain("Port 0", Usbip("--tcp-port 3241 port"));
+        Assert.DoesNotContain("Port 0", Run("usbip.exe", "--tcp-port 3241 port"));
         Close(f);
     }
 
     [Fact]
     public void AutoReconnectFollowsDevicePower() {
+        Installed();
         Device(true);
         MainForm f = Open();
         Connect(f);
@@ -155,7 +234,7 @@ public class MainFormTests : IDisposable {
         Assert.True(Pump(() => State(f) == "设备离线，等待重连…", 20000), Log(f));
         Assert.Contains("[!] 调试器已断电或离线", Log(f));
         Assert.Contains("[!] 自动清理挂载", Log(f));
-        Assert.DoesNotContain("Port 0", Usbip("--tcp-port 3241 port"));
+        Assert.DoesNotContain("Port 0", Run("usbip.exe", "--tcp-port 3241 port"));
 
         Get<CheckBox>(f, "_auto").Checked = false;
         Device(true);

@@ -1,13 +1,16 @@
 // 替身：usbip-win 的 usbip.exe（USB/IP 客户端 + VHCI 虚拟 USB 主控，本机上没有）。
-// 只有 MainForm 用到的命令：[--tcp-port P] attach -r HOST -b BUSID | detach -p N | port。
-// 已挂载的设备记在本目录 usbip_ports.txt，一行一个：端口、bus id、设备名、主机（Tab 分隔）。
+// 只有 MainForm 用到的命令：[--tcp-port P] attach -r HOST -b BUSID | detach -p N | port，以及 install。
+// 已挂载的设备记在本目录 usbip_ports.txt，一行一个：端口、bus id、设备名、主机（Tab 分隔）；
+// install 过的驱动记在 usbip_driver.txt。驱动是测试签名的：bcdedit 替身开了测试模式才加载。
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Net.Sockets;
 
 internal static class Program {
-    private static readonly string PortsFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "usbip_ports.txt");
+    private static readonly string Dir = AppDomain.CurrentDomain.BaseDirectory;
+    private static readonly string PortsFile = Path.Combine(Dir, "usbip_ports.txt");
+    private static readonly string DriverFile = Path.Combine(Dir, "usbip_driver.txt");
 
     private static int Main(string[] args) {
         int tcpPort = 3240;
@@ -15,7 +18,13 @@ internal static class Program {
         if (args.Length > 1 && args[0] == "--tcp-port") { tcpPort = int.Parse(args[1]); i = 2; }
         string cmd = args.Length > i ? args[i] : "";
         SortedDictionary<int, string> ports = Load();
+        string driver = DriverProblem();
+        if (driver != null && (cmd == "attach" || cmd == "port")) { Console.Error.WriteLine("error: " + driver); return 1; }
         switch (cmd) {
+            case "install":
+                File.WriteAllText(DriverFile, "installed");
+                Console.WriteLine("usbip: VHCI 驱动已安装（测试签名）");
+                return 0;
             case "attach": {
                 string host = Option(args, "-r"), busId = Option(args, "-b");
                 string name;
@@ -59,6 +68,13 @@ internal static class Program {
         }
         Console.Error.WriteLine("error: unknown command " + cmd);
         return 1;
+    }
+
+    private static string DriverProblem() {
+        if (!File.Exists(DriverFile)) return "VHCI driver not installed";
+        string bcd = Path.Combine(Dir, "bcdedit_state.txt");
+        if (!File.Exists(bcd) || File.ReadAllText(bcd).Trim() != "Yes") return "VHCI driver not loaded (test-signed, test signing is off)";
+        return null;
     }
 
     private static string Option(string[] args, string name) {
