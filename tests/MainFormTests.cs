@@ -74,10 +74,11 @@ public class MainFormTests : IDisposable {
 
     private static void Click(MainForm f, string button) { Get<Button>(f, button).PerformClick(); }
 
-    private static void Connect(MainForm f) {
+    // 填 127.0.0.1，点「连接」，等到状态变成 state
+    private static void Connect(MainForm f, string state = "已连接 ✓") {
         Get<TextBox>(f, "_ip").Text = "127.0.0.1";
         Click(f, "_connect");
-        Assert.True(Pump(() => State(f) == "已连接 ✓", 30000), Log(f));
+        Assert.True(Pump(() => State(f) == state, 30000), Log(f));
     }
 
     private static string Run(string exe, string args) {
@@ -134,9 +135,7 @@ public class MainFormTests : IDisposable {
     public void FirstConnectInstallsDriverThenAsksForReboot() {
         Device(true);
         MainForm f = Open();
-        Get<TextBox>(f, "_ip").Text = "127.0.0.1";
-        Click(f, "_connect");
-        Assert.True(Pump(() => State(f) == "驱动安装失败", 30000), Log(f));
+        Connect(f, "驱动安装失败");
         Assert.Contains("[*] 驱动未就绪，开始安装…", Log(f));
         Assert.Contains("[*] 安装 usbip VHCI 驱动…", Log(f));
         Assert.Contains("[!] 驱动未加载", Log(f));
@@ -163,9 +162,7 @@ public class MainFormTests : IDisposable {
         Assert.Equal("No", TestSigning());
 
         Device(true);                      // 驱动装了但没加载：连接时重新开测试模式
-        Get<TextBox>(f, "_ip").Text = "127.0.0.1";
-        Click(f, "_connect");
-        Assert.True(Pump(() => State(f) == "驱动安装失败", 30000), Log(f));
+        Connect(f, "驱动安装失败");
         Assert.Equal("Yes", TestSigning());
         Close(f);
     }
