@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.Drawing;
 using System.IO;
 using System.Net.Sockets;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
@@ -401,8 +402,15 @@ internal sealed class MainForm : Form {
         // not checked.
         if (File.Exists(pfx)) {
             Append("[*] 信任测试证书（Root / TrustedPublisher）…");
-            RunExternal("certutil.exe", "-f -p usbip -importpfx Root \"" + pfx + "\"", 30000);
-            RunExternal("certutil.exe", "-f -p usbip -importpfx TrustedPublisher \"" + pfx + "\"", 30000);
+            // Only the public certificate goes into the stores; the pfx's private key is not
+            // imported. An unreadable pfx skips the import.
+            string cer = Path.Combine(Path.GetTempPath(), "usbip_test.cer");
+            try {
+                File.WriteAllBytes(cer, new X509Certificate2(pfx, "usbip", X509KeyStorageFlags.EphemeralKeySet).Export(X509ContentType.Cert));
+                RunExternal("certutil.exe", "-f -addstore Root \"" + cer + "\"", 30000);
+                RunExternal("certutil.exe", "-f -addstore TrustedPublisher \"" + cer + "\"", 30000);
+                File.Delete(cer);
+            } catch { }
         }
         Append("[*] 安装 usbip VHCI 驱动…");
         // The install may take up to 120 s. Its combined output is logged as-is.

@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Net.Sockets;
 using System.Reflection;
+using System.Security.Cryptography.X509Certificates;
 using System.Threading;
 using System.Windows.Forms;
 using Xunit;
@@ -141,9 +142,9 @@ public class MainFormTests : IDisposable {
         Assert.Contains("[!] 驱动未加载", Log(f));
         Assert.Contains("[!] 已开启测试模式，**请重启电脑**", Log(f));
         Assert.Equal("Yes", TestSigning());
-        string certs = File.ReadAllText(Path.Combine(Dir, "certutil_state.txt"));
-        Assert.Contains("Root\t", certs);
-        Assert.Contains("TrustedPublisher\t", certs);
+        // 两个存储都只加了测试证书的公开部分（certutil 替身不认带私钥的 pfx 导入）
+        string thumb = new X509Certificate2(Path.Combine(Dir, "usbip_test.pfx"), "usbip").Thumbprint;
+        Assert.Equal(new[] { "Root\t" + thumb, "TrustedPublisher\t" + thumb }, File.ReadAllLines(Path.Combine(Dir, "certutil_state.txt")));
         Connect(f);
         Close(f);
     }
