@@ -30,6 +30,7 @@ internal sealed class MainForm : Form {
     private bool _present;         // 设备是否在线（probe 可达）
     private bool _attached;        // 是否已把设备挂载进来
     private int _netFail;          // 连续探测失败次数
+    private bool _watching;        // 上一轮守护探测还没跑完
 
     private readonly TextBox _ip = new TextBox();
     private readonly Button _connect = new Button();
@@ -117,6 +118,7 @@ internal sealed class MainForm : Form {
 
     // 自动守护：每 1s 探测一次设备，离线就清理挂载，在线但未挂载就重连；后台任务，绝不弹 UAC
     private void Watch() {
+        if (_watching) return;             // 一次只跑一轮，免得几轮同时改标志和计数
         if (_busy) return;                 // 正在连接/安装，让那边干
         if (!_wantConnected) return;       // 只有电工点过「连接」才守护
         if (!_auto.Checked) return;
@@ -125,6 +127,7 @@ internal sealed class MainForm : Form {
         if (!SafeHost(ip)) return;
         // The IP is captured on the UI thread above, so edits to the box do not change an attach
         // already under way.
+        _watching = true;
         Task.Run(delegate {
             bool reach = TcpProbe(ip, Port, 800);
             if (!reach) {                  // 设备断电 / 拔了
@@ -148,8 +151,8 @@ internal sealed class MainForm : Form {
             _netFail = 0;
             bool pnp = PnpPresent();
             if (pnp) {
-                // _attached is set from the PnP check alone, because the attach process is never
-                // awaited.
+                // _attached is set from the PnP check alone, because the attach result is never
+                // checked.
                 if (!_present) { _present = true; _attached = true; Append("[ok] 设备在线"); SetState("已连接 ✓", Color.SeaGreen); }
             } else {
                 _present = false;
@@ -158,12 +161,13 @@ internal sealed class MainForm : Form {
                 // second. For example, with an attach at t=0, the ticks at 1 s and 2 s return here
                 // and the tick at 3 s may retry.
                 if ((DateTime.Now - _lastAttach).TotalSeconds < 3) return;   // 防抖：刚挂过
+                if (!_wantConnected || _busy) return;   // 探测期间电工点了「断开」或「连接」
                 _lastAttach = DateTime.Now;
                 SetState("检测到设备，自动重连…", Color.SteelBlue);
                 Append("[*] 自动重连 " + ip + " …");
                 StartCaptured("--tcp-port " + Port + " attach -r " + ip + " -b " + BusId, new StringBuilder());
             }
-        });
+        }).ContinueWith(t => _watching = false);
     }
 
     // PnP 实际判据（不依赖 usbip port 输出）
@@ -383,6 +387,7 @@ internal sealed class MainForm : Form {
             p.OutputDataReceived += (o, e) => { if (e.Data != null) { lock (sink) sink.AppendLine(e.Data); Append("[i] " + e.Data); } };
             p.ErrorDataReceived += (o, e) => { if (e.Data != null) { lock (sink) sink.AppendLine(e.Data); Append("[i] " + e.Data); } };
             p.Start(); p.BeginOutputReadLine(); p.BeginErrorReadLine();
+            Task.Run(() => { using (p) p.WaitForExit(); });   // 退出、输出读完后释放进程句柄和管道
         } catch (Exception ex) { Append("[x] 启动 usbip 失败：" + ex.Message); }
     }
 
