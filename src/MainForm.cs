@@ -296,8 +296,8 @@ internal sealed class MainForm : Form {
             "退出测试模式", MessageBoxButtons.YesNo, MessageBoxIcon.Warning);
         if (r != DialogResult.Yes) return;
         Busy("关闭测试模式…", delegate {
-            string out_ = RunCapture("bcdedit.exe", "/set testsigning off");
-            if (out_.Length > 0) Append(out_.Trim());
+            string o = RunCapture("bcdedit.exe", "/set testsigning off");
+            if (o.Length > 0) Append(o.Trim());
             bool now = TestSigningOn();
             if (!now) {
                 Append("[ok] 已关闭测试模式 —— **重启后生效**");
