@@ -129,8 +129,7 @@ internal sealed class MainForm : Form {
         // already under way.
         _watching = true;
         Task.Run(delegate {
-            bool reach = TcpProbe(ip, Port, 800);
-            if (!reach) {                  // 设备断电 / 拔了
+            if (!TcpProbe(ip, Port, 800)) {   // 设备断电 / 拔了
                 _netFail++;
                 // The message is logged only when the count equals 2. _netFail keeps growing while
                 // offline, so the message appears once per outage.
@@ -149,8 +148,7 @@ internal sealed class MainForm : Form {
                 return;
             }
             _netFail = 0;
-            bool pnp = PnpPresent();
-            if (pnp) {
+            if (PnpPresent()) {
                 // _attached is set from the PnP check alone, because the attach result is never
                 // checked.
                 if (!_present) { _present = true; _attached = true; Append("[ok] 设备在线"); SetState("已连接 ✓", Color.SeaGreen); }
@@ -279,8 +277,7 @@ internal sealed class MainForm : Form {
     }
 
     private void DoTestMode() {
-        bool on = TestSigningOn();
-        if (!on) {
+        if (!TestSigningOn()) {
             MessageBox.Show("当前没有开启测试模式。\r\n\r\n首次点「连接」时，程序会自动开启（需要重启一次）。",
                 "测试模式", MessageBoxButtons.OK, MessageBoxIcon.Information);
             return;
@@ -298,8 +295,7 @@ internal sealed class MainForm : Form {
         Busy("关闭测试模式…", delegate {
             string o = RunCapture("bcdedit.exe", "/set testsigning off");
             if (o.Length > 0) Append(o.Trim());
-            bool now = TestSigningOn();
-            if (!now) {
+            if (!TestSigningOn()) {
                 Append("[ok] 已关闭测试模式 —— **重启后生效**");
                 Append("     重启后 USB/IP 不可用；需要时点「连接」会自动开回来。");
                 SetState("测试模式已关闭（重启生效）", Color.SteelBlue);
